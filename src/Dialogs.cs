@@ -100,9 +100,9 @@ public static class Dialogs
     {
         var result = false;
         Window? win = null;
-        // hasCut reports whether any cut command appeared; cut positions also come back as lines
-        // with IsCut set.
-        var lines = SlipPreview.Read(slip, width, out var hasCut);
+        // opensDrawer reports whether the slip carries the cash drawer pulse; cut positions come back
+        // as lines with IsCut set.
+        var lines = SlipPreview.Read(slip, width, out var opensDrawer);
         // Column width from the renderer font's measured glyph advance. Scaled lines draw wider but never truncate.
         var mono = new FontFamily("Consolas");
         var glyph = new FormattedText("M", CultureInfo.InvariantCulture, FlowDirection.LeftToRight,
@@ -153,9 +153,9 @@ public static class Dialogs
             MaxHeight = Math.Max(320, (owner.ActualHeight > 0 ? owner.ActualHeight : SystemParameters.WorkArea.Height) - (message == null ? 260 : 320)),
             PanningMode = PanningMode.Both,
         });
-        // The drawer note is shown only when the slip contains a cut; the slip and the drawer
+        // The drawer note is shown only when the slip carries the drawer pulse; the slip and the
         // pulse go out together when printed.
-        if (hasCut)
+        if (opensDrawer)
             body.Children.Add(new TextBlock { Text = "Also opens the cash drawer.", FontSize = 14, Foreground = Res("Muted"), Margin = new Thickness(0, 8, 0, 0) });
         var actions = new UniformGrid { Columns = 2, Margin = new Thickness(0, 14, 0, 0) };
         actions.Children.Add(Btn(closeLabel, "Btn", (_, _) => win!.Close()));
