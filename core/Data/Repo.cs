@@ -132,7 +132,7 @@ public static class Repo
     {
         Db.Atomic(c =>
         {
-            var sent = c.Rows("SELECT uid, name FROM tab_items WHERE id = @i AND tab_id = @t AND sync_state = 'sent'",
+            var sent = c.Rows("SELECT uid, name FROM tab_items WHERE id = @i AND tab_id = @t AND sync_state IN ('sent', 'sending')",
                 r => (Uid: r.GetString(0), Name: r.GetString(1)), ("@i", itemId), ("@t", tabId)).FirstOrDefault();
             if (sent.Uid != null)
                 c.Run("INSERT INTO removals (uid, tab_id, item_uid, name, created_at) VALUES (@uid, @t, @item, @name, @at)",
@@ -145,7 +145,7 @@ public static class Repo
     /// <summary>Deletes a tab opened by mistake. False once the tab has reached the cloud.</summary>
     public static bool DeleteEmptyTab(long tabId)
     {
-        var deleted = Db.Run("DELETE FROM tabs WHERE id = @t AND cloud_id IS NULL "
+        var deleted = Db.Run("DELETE FROM tabs WHERE id = @t AND cloud_id IS NULL AND sync_state <> 'sending' "
             + "AND NOT EXISTS (SELECT 1 FROM tab_items WHERE tab_id = @t) AND NOT EXISTS (SELECT 1 FROM payments WHERE tab_id = @t)",
             ("@t", tabId)) > 0;
         Raise();
@@ -226,7 +226,7 @@ public static class Repo
     public static (int pending, int failed) SyncBacklog()
     {
         var counts = string.Join(" UNION ALL ", Db.SyncedTables.Select(t => $"SELECT sync_state FROM {t}"));
-        return Db.Rows($"SELECT SUM(sync_state = 'pending'), SUM(sync_state = 'refused') FROM ({counts})",
+        return Db.Rows($"SELECT SUM(sync_state IN ('pending', 'sending')), SUM(sync_state = 'refused') FROM ({counts})",
             r => ((int)(r.LngN(0) ?? 0), (int)(r.LngN(1) ?? 0)))[0];
     }
 

@@ -1,0 +1,26 @@
+// Stand-in for the till's cloud service (the real one can't be had here): the same routes, answered from what the
+// tills sent and seed.json. Start it with: dotnet run --project stubs/CloudServer -- --urls http://127.0.0.1:5080
+namespace CloudServer;
+
+public static class Server
+{
+    /// <summary>The service, ready to run; tests start it on a free loopback port.</summary>
+    public static WebApplication Build(string[] args)
+    {
+        var builder = WebApplication.CreateBuilder(args);
+        builder.Logging.SetMinimumLevel(LogLevel.Warning);
+        builder.Services.ConfigureHttpJsonOptions(o => o.SerializerOptions.PropertyNamingPolicy = Store.Json.PropertyNamingPolicy);
+        var app = builder.Build();
+        var store = Store.Load(app.Configuration["Seed"] ?? Path.Combine(AppContext.BaseDirectory, "seed.json"));
+
+        app.MapPost("/api/pos/pair", (PairBody body) => store.Pair(body));
+
+        // Everything else needs the secret that pairing handed out, for this business.
+        var pos = app.MapGroup("/api/pos").AddEndpointFilter(async (context, next) =>
+            store.Authorised(context.HttpContext.Request) ? await next(context)
+                : Store.Fail(401, "This till is not paired with the business any more - pair it again."));
+        pos.MapGet("/reference", () => store.Reference());
+        pos.MapPost("/push", (PushBody body) => store.Push(body));
+        return app;
+    }
+}
