@@ -113,6 +113,59 @@ public static class SyncService
         _background = null;
     }
 
+    /// <summary>
+    /// A report from the cloud ("stock", "cashier", "dashboard") for a day or a from-to range; staff 0 is everyone.
+    /// Null data comes with the reason, and the screens fall back to this till's own figures.
+    /// </summary>
+    public static async Task<(JsonElement? data, string? error)> ReportAsync(string kind, string? from = null, string? to = null, long staffUserId = 0)
+    {
+        from ??= Repo.BusinessToday();
+        to ??= from;
+        try
+        {
+            return (await SendAsync(HttpMethod.Get, $"/api/pos/reports/{Uri.EscapeDataString(kind)}?from={Uri.EscapeDataString(from)}"
+                + $"&to={Uri.EscapeDataString(to)}&staff={staffUserId}"), null);
+        }
+        catch (SyncFailure e) { return (null, e.Message); }
+    }
+
+    /// <summary>Adds (id 0) or edits a product on the cloud, then stores it here at once. Returns the error, or null.</summary>
+    public static async Task<string?> SaveProductAsync(long id, long userId, string name, string type, string category, string unit,
+        double price, double? cost, bool trackStock, bool active, string barcode)
+    {
+        try
+        {
+            var answer = await SendAsync(HttpMethod.Post, "/api/pos/products", new
+            {
+                id, userId, name, type, category, baseUnit = unit, price, costPrice = cost, trackStock, isActive = active, barcode,
+            });
+            var product = J.Get(answer, "product") ?? throw new SyncFailure("The server didn't send the product back - download staff & products again.");
+            using (var c = Db.Open()) SyncStore.SaveProduct(c, product);
+            Repo.Raise();
+            Log.Write((id == 0 ? "product added: " : "product saved: ") + name);
+            return null;
+        }
+        catch (SyncFailure e) { return e.Message; }
+    }
+
+    /// <summary>Records stock that came in for the day. Returns the error, or null.</summary>
+    public static Task<string?> ReceiveStockAsync(long productId, string date, double qty, double? cost, string? note, long userId)
+        => PostAsync("/api/pos/stock/receive", new { productId, date, qty, cost, note, userId });
+
+    /// <summary>Records a shelf count for the day, with the reason for any difference. Returns the error, or null.</summary>
+    public static Task<string?> SaveStockCountAsync(long productId, string date, double qty, string? reason, long userId)
+        => PostAsync("/api/pos/stock/count", new { productId, date, qty, reason, userId });
+
+    private static async Task<string?> PostAsync(string path, object body)
+    {
+        try
+        {
+            await SendAsync(HttpMethod.Post, path, body);
+            return null;
+        }
+        catch (SyncFailure e) { return e.Message; }
+    }
+
     private static void Succeeded()
     {
         LastSuccess = DateTime.Now;

@@ -21,6 +21,10 @@ public static class Server
                 : Store.Fail(401, "This till is not paired with the business any more - pair it again."));
         pos.MapGet("/reference", () => store.Reference());
         pos.MapPost("/push", (PushBody body) => store.Push(body));
+        pos.MapGet("/reports/{kind}", (string kind, string? from, string? to, long? staff) => store.Report(kind, from, to, staff ?? 0));
+        pos.MapPost("/products", (Product body) => store.SaveProduct(body));
+        pos.MapPost("/stock/receive", (StockBody body) => store.Receive(body));
+        pos.MapPost("/stock/count", (StockBody body) => store.Count(body));
         return app;
     }
 }
