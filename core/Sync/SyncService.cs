@@ -156,6 +156,19 @@ public static class SyncService
     public static Task<string?> SaveStockCountAsync(long productId, string date, double qty, string? reason, long userId)
         => PostAsync("/api/pos/stock/count", new { productId, date, qty, reason, userId });
 
+    /// <summary>Asks the cloud for the licence's paid-until date and stores it. Returns the error, or null.</summary>
+    public static async Task<string?> RefreshLicenseAsync()
+    {
+        try
+        {
+            var answer = await SendAsync(HttpMethod.Get, "/api/pos/licence");
+            Db.Run("UPDATE business SET paid_until = @p", ("@p", J.Str(answer, "paid_until")));
+            Repo.Raise();
+            return null;
+        }
+        catch (SyncFailure e) { return e.Message; }
+    }
+
     private static async Task<string?> PostAsync(string path, object body)
     {
         try

@@ -25,6 +25,7 @@ public static class Server
         pos.MapPost("/products", (Product body) => store.SaveProduct(body));
         pos.MapPost("/stock/receive", (StockBody body) => store.Receive(body));
         pos.MapPost("/stock/count", (StockBody body) => store.Count(body));
+        pos.MapGet("/licence", () => store.Licence());
         return app;
     }
 }
