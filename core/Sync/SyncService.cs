@@ -214,6 +214,15 @@ public static class SyncService
         Repo.Raise();
     }
 
+    /// <summary>A request carrying this till's secret and business, as every call after pairing does.</summary>
+    internal static HttpRequestMessage Signed(HttpMethod method, string url)
+    {
+        var request = new HttpRequestMessage(method, url);
+        request.Headers.Authorization = new("Bearer", AppSettings.Current.Secret);
+        request.Headers.Add("X-Tenant", AppSettings.Current.TenantSlug);
+        return request;
+    }
+
     /// <summary>
     /// One request to the service: signed with this till's secret and business once paired (pairing passes the
     /// address itself). A refusal throws with the server's own message.
@@ -225,12 +234,8 @@ public static class SyncService
         HttpResponseMessage response;
         try
         {
-            using var request = new HttpRequestMessage(method, baseUrl.TrimEnd('/') + path);
-            if (pairingUrl == null)
-            {
-                request.Headers.Authorization = new("Bearer", s.Secret);
-                request.Headers.Add("X-Tenant", s.TenantSlug);
-            }
+            using var request = pairingUrl == null ? Signed(method, baseUrl.TrimEnd('/') + path)
+                : new HttpRequestMessage(method, baseUrl.TrimEnd('/') + path);
             if (body != null) request.Content = JsonContent.Create(body, options: Json);
             response = await Http.SendAsync(request);
         }

@@ -26,6 +26,9 @@ public static class Server
         pos.MapPost("/stock/receive", (StockBody body) => store.Receive(body));
         pos.MapPost("/stock/count", (StockBody body) => store.Count(body));
         pos.MapGet("/licence", () => store.Licence());
+        var updates = new Updates(app.Configuration["Updates"]);
+        pos.MapGet("/update", (HttpRequest request) => updates.Newest(request));
+        pos.MapGet("/update/package/{name}", (string name) => updates.Package(name));
         return app;
     }
 }
