@@ -29,11 +29,11 @@ public static class PrintService
     }
 
     /// <summary>The customer receipt after a sale. Optionally kicks the cash drawer.</summary>
-    public static string? Receipt(long tabId, bool kickDrawer)
+    public static string? Receipt(long tabId, bool openCashDrawer)
     {
         return Run(() =>
         {
-            RawPrinter.Send(Printer(), Receipts.Tab(tabId, AppSettings.Current.PaperChars, kickDrawer));
+            RawPrinter.Send(Printer(), Receipts.Tab(tabId, AppSettings.Current.PaperChars, openCashDrawer));
         });
     }
 

@@ -61,7 +61,7 @@ public sealed class SettingsView : UserControl
     {
         var s = new StackPanel();
         s.Children.Add(Ui.Text(title, 20, FontWeights.Bold, "Teal900", new Thickness(0, 0, 0, 4)));
-        if (hint != null) s.Children.Add(Ui.Text(hint, 15, Brush: "Muted", Margin: new Thickness(0, 0, 0, 12)));
+        if (hint != null) s.Children.Add(Ui.Text(hint, 15, color: "Muted", margin: new Thickness(0, 0, 0, 12)));
         _body.Children.Add(Ui.Card(s, new Thickness(0, 0, 0, 14)));
         return s;
     }
@@ -86,7 +86,7 @@ public sealed class SettingsView : UserControl
         var printers = RawPrinter.Installed();
         var listRow = new WrapPanel();
         if (printers.Count == 0)
-            listRow.Children.Add(Ui.Text("No printers installed on this PC yet.", 16, Brush: "Coral"));
+            listRow.Children.Add(Ui.Text("No printers installed on this PC yet.", 16, color: "Coral"));
         foreach (var name in printers)
             listRow.Children.Add(Ui.Chip(name, s.PrinterName == name, (_, _) => { s.PrinterName = name; s.Save(); Build(); }));
         s1.Children.Add(listRow);
@@ -147,10 +147,10 @@ public sealed class SettingsView : UserControl
         // The dual layout can be saved with only one screen attached. This note explains why the
         // waiter side is missing.
         if (s.StationLayout == "dual" && count < 2)
-            sec.Children.Add(Ui.Text("Only one screen is connected right now - the waiter station opens once the second screen is detected (restart the app).", 15, Brush: "Coral"));
+            sec.Children.Add(Ui.Text("Only one screen is connected right now - the waiter station opens once the second screen is detected (restart the app).", 15, color: "Coral"));
 
         if (!IsManagement)
-            sec.Children.Add(Ui.Text("Only a supervisor or manager can change this.", 14, Brush: "Muted", Margin: new Thickness(0, 8, 0, 0)));
+            sec.Children.Add(Ui.Text("Only a supervisor or manager can change this.", 14, color: "Muted", margin: new Thickness(0, 8, 0, 0)));
     }
 
     private void SetLayout(string layout)
@@ -173,13 +173,13 @@ public sealed class SettingsView : UserControl
         var (pending, failed) = Repo.SyncBacklog();
         var sec = Section("Sync", "Sales are saved on this PC first and sent to the cloud every few seconds when the internet is up - nothing is lost while offline.");
 
-        sec.Children.Add(Ui.Text("Server: " + s.CloudUrl + "   ·   Business: " + s.TenantSlug, 15, Brush: "Muted"));
+        sec.Children.Add(Ui.Text("Server: " + s.CloudUrl + "   ·   Business: " + s.TenantSlug, 15, color: "Muted"));
         sec.Children.Add(Ui.Text(SyncService.LastSuccess != null
             ? "Last sync: " + SyncService.LastSuccess.Value.ToString("HH:mm:ss")
-            : "Not synced yet since the app started", 16, FontWeights.SemiBold, Margin: new Thickness(0, 8, 0, 0)));
+            : "Not synced yet since the app started", 16, FontWeights.SemiBold, margin: new Thickness(0, 8, 0, 0)));
         if (SyncService.LastError != null)
-            sec.Children.Add(Ui.Text(SyncService.LastError, 15, Brush: "Coral"));
-        sec.Children.Add(Ui.Text($"{pending} change(s) waiting to send · {failed} refused by the server", 16, Margin: new Thickness(0, 4, 0, 10)));
+            sec.Children.Add(Ui.Text(SyncService.LastError, 15, color: "Coral"));
+        sec.Children.Add(Ui.Text($"{pending} change(s) waiting to send · {failed} refused by the server", 16, margin: new Thickness(0, 4, 0, 10)));
 
         var row = new WrapPanel();
         row.Children.Add(Dialogs.Btn("Sync now", "BtnDark", async (_, _) =>
@@ -207,7 +207,7 @@ public sealed class SettingsView : UserControl
             // fresh on each build.
             var fs = Section("Refused by the server", "Usually a product or staff member removed on the web. These are kept here and retried on every sync.");
             foreach (var (table, id, err) in Repo.FailedRows())
-                fs.Children.Add(Ui.Text($"{table} #{id}: {err}", 14, Brush: "Coral"));
+                fs.Children.Add(Ui.Text($"{table} #{id}: {err}", 14, color: "Coral"));
         }
 
         var logSection = Section("Recent activity on this PC", null);
@@ -229,7 +229,7 @@ public sealed class SettingsView : UserControl
             _ => LicenseService.Describe(st) ?? ""
         };
         sec.Children.Add(Ui.Text(line, 18, FontWeights.SemiBold, st.BlocksSales ? "Danger" : "Teal900", new Thickness(0, 0, 0, 8)));
-        sec.Children.Add(Ui.Text("When the paid period ends (plus a few days' grace) new sales stop on this PC - no new tabs and nothing added to open ones - until the licence is renewed. Open tabs can still be closed and paid. Renew: 0700 000 001 · 0700 000 002.", 15, Brush: "Muted", Margin: new Thickness(0, 0, 0, 12)));
+        sec.Children.Add(Ui.Text("When the paid period ends (plus a few days' grace) new sales stop on this PC - no new tabs and nothing added to open ones - until the licence is renewed. Open tabs can still be closed and paid. Renew: 0700 000 001 · 0700 000 002.", 15, color: "Muted", margin: new Thickness(0, 0, 0, 12)));
 
         var row = new WrapPanel();
         row.Children.Add(Dialogs.Btn("Check licence now", "BtnDark", async (_, _) =>
@@ -263,8 +263,8 @@ public sealed class SettingsView : UserControl
         sec.Children.Add(Ui.Text(t?.Name + " (" + t?.Slug + ")", 18, FontWeights.SemiBold));
         // ToString(3) keeps major.minor.build, e.g. 1.4.2. A missing version leaves an empty
         // string.
-        sec.Children.Add(Ui.Text("TorriLix " + (typeof(App).Assembly.GetName().Version?.ToString(3) ?? "") + " · data in " + AppPaths.DataDir, 14, Brush: "Muted",
-                                 Margin: new Thickness(0, 4, 0, 12)));
+        sec.Children.Add(Ui.Text("TorriLix " + (typeof(App).Assembly.GetName().Version?.ToString(3) ?? "") + " · data in " + AppPaths.DataDir, 14, color: "Muted",
+                                 margin: new Thickness(0, 4, 0, 12)));
         var upd = UpdateService.Available;
         var last = UpdateService.LastCheck;
         // The negative top margin pulls this line up under the version text above.

@@ -99,9 +99,9 @@ public sealed class StockView : UserControl
         _body.Children.Add(Ui.Tiles(220,
             Ui.Stat("Products tracked", _rows.Count.ToString(CultureInfo.InvariantCulture)),
             Ui.Stat("Out of stock", out0.ToString(CultureInfo.InvariantCulture),
-                brush: out0 > 0 ? "Coral" : "Teal900"),
+                valueBrush: out0 > 0 ? "Coral" : "Teal900"),
             Ui.Stat("Running low", low.ToString(CultureInfo.InvariantCulture),
-                hint: "5 or fewer left", brush: low > 0 ? "Coral" : "Teal900"),
+                sub: "5 or fewer left", valueBrush: low > 0 ? "Coral" : "Teal900"),
             Ui.Stat("Counted today", $"{counted} / {_rows.Count}")));
 
         if (_rows.Count == 0)

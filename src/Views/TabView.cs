@@ -8,6 +8,7 @@ using System.Windows.Input;
 using Obremex.Core;
 using Obremex.Core.Data;
 using Obremex.Core.Sync;
+using TabItem = Obremex.Core.Data.TabItem;
 
 namespace Obremex.Pos.Views;
 

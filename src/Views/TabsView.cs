@@ -168,7 +168,7 @@ public sealed class TabsView : UserControl, IRefreshable
         // appended "New customer" entry, so reaching the next line means a new customer is created
         // from the typed query.
         if (pick < found.Count) return found[pick].Id;
-        var phone = Keypad(_w, "Phone (optional)", allowDecimal: false, hint: "Leave empty if you don't have it.");
+        var phone = Keypad(_w, "Phone (optional)", allowDot: false, hint: "Leave empty if you don't have it.");
         return Repo.AddCustomer(tenantId, query, phone);
     }
 }

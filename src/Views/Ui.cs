@@ -9,12 +9,12 @@ namespace Obremex.Pos.Views;
 
 public static class Ui
 {
-    public static TextBlock Text(string text, double size = 16, FontWeight? weight = null, string? brush = null, Thickness? margin = null) => new()
+    public static TextBlock Text(string text, double size = 16, FontWeight? weight = null, string? color = null, Thickness? margin = null) => new()
     {
         Text = text,
         FontSize = size,
         FontWeight = weight ?? FontWeights.Normal,
-        Foreground = Dialogs.Res(brush ?? "Ink"),
+        Foreground = Dialogs.Res(color ?? "Ink"),
         TextWrapping = TextWrapping.Wrap,
         Margin = margin ?? new Thickness(0),
     };
