@@ -1,3 +1,4 @@
+using System.Buffers.Binary;
 using System.Security.Cryptography;
 using System.Text;
 
@@ -32,19 +33,16 @@ public static class LicenseCore
     /// </summary>
     internal static DateTime? ReadCode(string code, string secret)
     {
-        var clean = code.Replace("-", "").Replace(" ", "").ToUpperInvariant();
-        if (clean.Length != 12 || clean.Any(ch => !Alphabet.Contains(ch))) return null;
-        var bits = clean.Aggregate(0UL, (acc, ch) => (acc << 5) | (ulong)Alphabet.IndexOf(ch));
+        if (!LooksLikeCode(code)) return null;
+        var bits = Clean(code).Aggregate(0UL, (acc, ch) => (acc << 5) | (ulong)Alphabet.IndexOf(ch));
         var days = (int)(bits >> 44);
         var mac = HMACSHA256.HashData(Encoding.UTF8.GetBytes(secret), Encoding.UTF8.GetBytes("unlock:" + days));
-        var expected = BitConverter.ToUInt64(mac.AsSpan(0, 8).ToArray().Reverse().ToArray()) >> 20;
-        return expected == (bits & ((1UL << 44) - 1)) ? Epoch.AddDays(days) : null;
+        return BinaryPrimitives.ReadUInt64BigEndian(mac) >> 20 == (bits & ((1UL << 44) - 1)) ? Epoch.AddDays(days) : null;
     }
 
     /// <summary>Whether the text has the shape of an unlock code at all.</summary>
-    internal static bool LooksLikeCode(string code)
-    {
-        var clean = code.Replace("-", "").Replace(" ", "").ToUpperInvariant();
-        return clean.Length == 12 && clean.All(ch => Alphabet.Contains(ch));
-    }
+    internal static bool LooksLikeCode(string code) => Clean(code) is { Length: 12 } clean && clean.All(Alphabet.Contains);
+
+    /// <summary>The code as typed, without its dashes and spaces, in capitals.</summary>
+    private static string Clean(string code) => code.Replace("-", "").Replace(" ", "").ToUpperInvariant();
 }

@@ -187,9 +187,10 @@ public static class SyncService
 
     private static string Failed(Exception e)
     {
-        LastError = e is SyncFailure ? e.Message : "Sync failed: " + e.Message;
-        Log.Write("sync: " + LastError);
-        return LastError;
+        var error = e is SyncFailure ? e.Message : "Sync failed: " + e.Message;
+        // Offline, the background tries every few seconds: the log gets each new reason once.
+        if (error != LastError) Log.Write("sync: " + error);
+        return LastError = error;
     }
 
     private static async Task<(int sent, int refused)> PushAsync()

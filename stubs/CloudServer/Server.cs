@@ -11,7 +11,7 @@ public static class Server
         builder.Logging.SetMinimumLevel(LogLevel.Warning);
         builder.Services.ConfigureHttpJsonOptions(o => o.SerializerOptions.PropertyNamingPolicy = Store.Json.PropertyNamingPolicy);
         var app = builder.Build();
-        var store = Store.Load(app.Configuration["Seed"] ?? Path.Combine(AppContext.BaseDirectory, "seed.json"));
+        var store = Store.Load(Path.Combine(AppContext.BaseDirectory, "seed.json"));
 
         app.MapPost("/api/pos/pair", (PairBody body) => store.Pair(body));
 

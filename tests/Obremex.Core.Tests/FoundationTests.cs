@@ -48,6 +48,7 @@ public class FoundationTests
         Assert.Equal("2", Money.Qty(2));
         Assert.Equal("1.5", Money.Qty(1.5));
         Assert.Equal("0.25", Money.Qty(0.25));
+        Assert.Equal("0", Money.Format(-0.001));
     }
 
     [Fact]
