@@ -34,7 +34,7 @@ public static class LicenseCore
     internal static DateTime? ReadCode(string code, string secret)
     {
         if (!LooksLikeCode(code)) return null;
-        var bits = Clean(code).Aggregate(0UL, (acc, ch) => (acc << 5) | (ulong)Alphabet.IndexOf(ch));
+        var bits = Clean(code).Aggregate(0UL, (acc, ch) => (acc << 5) | (uint)Alphabet.IndexOf(ch));
         var days = (int)(bits >> 44);
         var mac = HMACSHA256.HashData(Encoding.UTF8.GetBytes(secret), Encoding.UTF8.GetBytes("unlock:" + days));
         return BinaryPrimitives.ReadUInt64BigEndian(mac) >> 20 == (bits & ((1UL << 44) - 1)) ? Epoch.AddDays(days) : null;
