@@ -162,12 +162,12 @@ public sealed partial class Store
                 money_out = new { total = stockBought, stock_bought = stockBought, expenses = 0, handed = 0 },
                 given = new { value = 0, count = 0 },
                 stock_in = new { value = stockBought, units = received.Sum(m => m.Qty), products = received.Select(m => m.ProductId).Distinct().Count() },
-                chart = closed.GroupBy(bucket).OrderBy(g => g.Key).Select(g => new { label = g.Key, value = g.Sum(Total) }),
+                chart = closed.OrderBy(t => t.ClosedAt).GroupBy(bucket).Select(g => new { label = g.Key, value = g.Sum(Total) }),
                 payment_mix = _payments.Values.Where(p => In(p.CreatedAt, from, to)).GroupBy(p => p.Mode)
                     .Select(g => new { label = Label(g.Key), value = g.Sum(p => p.Amount) }).OrderByDescending(x => x.value),
                 top_products = lines.GroupBy(i => i.Name).Select(g => new { name = g.Key, qty = g.Sum(i => i.Qty), revenue = g.Sum(i => i.Qty * i.UnitPrice) })
                     .OrderByDescending(x => x.revenue).Take(10),
-                top_staff = closed.GroupBy(t => t.WaiterId ?? t.UserId).Select(g => new { label = Name(g.Key), value = g.Sum(Total) })
+                top_staff = closed.GroupBy(t => t.WaiterId ?? t.UserId ?? t.ClosedBy).Select(g => new { label = Name(g.Key), value = g.Sum(Total) })
                     .OrderByDescending(x => x.value).Take(5),
             },
             unpaid = new

@@ -116,5 +116,21 @@ public class CloudReportTests : IAsyncLifetime
         Assert.Equal(5000, J.Dbl(Row(mix, "payment_mix", "label", "Mobile Money"), "value"));
         // Beer costs 2,800 a bottle: 12,000 - 8,400 is the profit.
         Assert.Equal(3600, J.Dbl(J.Get(mix, "profit")!.Value, "amount"));
+
+        // Over a month end the chart runs oldest first, and a web order counts for the cashier who closed it.
+        string Day(DateTime d, string format = "yyyy-MM-dd") => d.ToString(format, CultureInfo.InvariantCulture);
+        var first = DateTime.Parse(Today[..8] + "01", CultureInfo.InvariantCulture);
+        var online = Repo.OpenTabs().Single(t => t.Source == "online");
+        Repo.CloseTab(online.Id, [new PaymentLine("cash", online.Balance, null)], cashier.Id);
+        var offline = Repo.OpenTab(Repo.Tenant()!.Id, "8", cashier.Id);
+        Repo.AddItem(offline, P("Rolex"), 1, false, false, cashier.Id);
+        Repo.CloseTab(offline, [new PaymentLine("cash", 5000, null)], cashier.Id);
+        LocalData.Exec("UPDATE tabs SET closed_at = @f WHERE id = @o; UPDATE tabs SET closed_at = @l WHERE id = @t",
+            ("@f", Day(first) + "T09:00:00"), ("@o", online.Id), ("@l", Day(first.AddDays(-1)) + "T21:00:00"), ("@t", offline));
+        await SyncService.RunAsync(pullReference: false);
+        var month = J.Get((await SyncService.ReportAsync("dashboard", Day(first.AddDays(-1)), Today)).data!.Value, "range")!.Value;
+        var dates = new[] { first.AddDays(-1), first, DateTime.Parse(yesterday[..10], CultureInfo.InvariantCulture), DateTime.Parse(Today, CultureInfo.InvariantCulture) };
+        Assert.Equal(dates.Distinct().Order().Select(d => Day(d, "dd/MM")), J.Get(month, "chart")!.Value.EnumerateArray().Select(e => J.Str(e, "label")));
+        Assert.Equal(35000, J.Dbl(Row(month, "top_staff", "label", cashier.Name), "value"));
     }
 }
