@@ -421,9 +421,10 @@ public sealed class PayView : UserControl
         }
         catch (InvalidOperationException ex)
         {
-            // The tab could not be closed. Say so plainly — never settle it silently.
+            // The tab could not be closed. Say so plainly — never settle it silently. The page stays,
+            // with its split lines and amount, for another try; only a tab no longer open goes back.
             Dialogs.Alert(_w, "Not closed", ex.Message);
-            _w.ShowTabs();
+            if (Repo.Tab(_tabId)?.Status != "open") _w.ShowTabs();
             return;
         }
         // Nudge runs only after a successful close, so nothing is pushed for a tab that stayed
