@@ -132,7 +132,7 @@ public sealed class DashboardView : UserControl
         // Margin stays null when the report has none, and the tile then asks for cost prices
         // instead of showing 0%.
         double? margin = J.Dbl(profit, "margin");
-        var out2 = J.Get(range, "money_out") ?? default;
+        var moneyOut = J.Get(range, "money_out") ?? default;
         var unpaid = J.Get(dash, "unpaid") ?? default;
         var openTabs = J.Get(dash, "open_tabs") ?? default;
         var given = J.Get(range, "given") ?? default;
@@ -142,7 +142,7 @@ public sealed class DashboardView : UserControl
         stats.Add(Ui.Tiles(250,
             Ui.Stat("Sales", M(sold), $"{tabs} sale{(tabs == 1 ? "" : "s")} · average {Money.Format(J.Dbl(sales, "average") ?? 0)}" + (trend != null ? "\n" + trend : ""), "Teal900", previous > 0 ? (sold >= previous ? "Ok" : "Coral") : null),
             Ui.Stat("Gross profit", M(J.Dbl(profit, "amount") ?? 0), margin == null ? "Add cost prices to see profit" : $"{margin:0}% margin", "Teal900"),
-            Ui.Stat("Money out", M(J.Dbl(out2, "total") ?? 0), $"Stock {Money.Format(J.Dbl(out2, "stock_bought") ?? 0)} · expenses {Money.Format(J.Dbl(out2, "expenses") ?? 0)} · handed {Money.Format(J.Dbl(out2, "handed") ?? 0)}", "Teal900"),
+            Ui.Stat("Money out", M(J.Dbl(moneyOut, "total") ?? 0), $"Stock {Money.Format(J.Dbl(moneyOut, "stock_bought") ?? 0)} · expenses {Money.Format(J.Dbl(moneyOut, "expenses") ?? 0)} · handed {Money.Format(J.Dbl(moneyOut, "handed") ?? 0)}", "Teal900"),
             Ui.Stat("Unpaid debts", M(J.Dbl(unpaid, "total") ?? 0), (J.Lng(unpaid, "overdue") ?? 0) > 0 ? $"{J.Lng(unpaid, "overdue")} overdue" : "None overdue", (J.Dbl(unpaid, "total") ?? 0) > 0 ? "Coral" : "Teal900", (J.Lng(unpaid, "overdue") ?? 0) > 0 ? "Coral" : null),
             Ui.Stat("Open tabs now", (J.Lng(openTabs, "count") ?? 0).ToString(CultureInfo.InvariantCulture), "worth " + M(J.Dbl(openTabs, "total") ?? 0), "Teal900"),
             Ui.Stat("Stock received", M(J.Dbl(stockIn, "value") ?? 0), $"{Money.Qty(J.Dbl(stockIn, "units") ?? 0)} units · {J.Lng(stockIn, "products") ?? 0} products", "Teal900"),

@@ -168,17 +168,17 @@ public sealed class MySalesView : UserControl
 
         // Two equal star columns with a 14-px gutter. colB is set to column 2, so column 1 stays
         // empty as spacing.
-        var left = new Grid();
-        left.ColumnDefinitions.Add(new() { Width = new GridLength(1, GridUnitType.Star) });
-        left.ColumnDefinitions.Add(new() { Width = new GridLength(14) });
-        left.ColumnDefinitions.Add(new() { Width = new GridLength(1, GridUnitType.Star) });
+        var columns = new Grid();
+        columns.ColumnDefinitions.Add(new() { Width = new GridLength(1, GridUnitType.Star) });
+        columns.ColumnDefinitions.Add(new() { Width = new GridLength(14) });
+        columns.ColumnDefinitions.Add(new() { Width = new GridLength(1, GridUnitType.Star) });
 
         var colA = new StackPanel();
         var colB = new StackPanel();
         Grid.SetColumn(colB, 2);
-        left.Children.Add(colA);
-        left.Children.Add(colB);
-        _body.Children.Add(left);
+        columns.Children.Add(colA);
+        columns.Children.Add(colB);
+        _body.Children.Add(columns);
 
         // What came in, by method.
         var ways = new StackPanel();
@@ -250,7 +250,7 @@ public sealed class MySalesView : UserControl
                 var what = (table is { Length: > 0 } ? "Table " + table : "Tab #" + J.Lng(c, "id"))
                     + (J.Str(c, "reason") is { } why ? " · " + why : "");
                 rows.Children.Add(Ui.Row(what, Money.Format(J.Dbl(c, "value") ?? 0),
-                    (J.Str(c, "approved_by") is { } det ? "approved by " + det : "")
+                    (J.Str(c, "approved_by") is { } approver ? "approved by " + approver : "")
                         + (J.Str(c, "waiter") is { } waiter ? " · " + waiter : "")));
             }
             colB.Children.Add(Ui.Panel("On the house", rows,

@@ -82,9 +82,9 @@ public sealed class ProductsView : UserControl, IRefreshable
         foreach (var p in rows.Take(300))            // cap the list - search finds the rest
         {
             var card = new DockPanel();
-            var h = Dialogs.Btn("✏ Edit", "Btn", (_, _) => Edit(p));
-            h.Margin = new Thickness(12, 0, 0, 0);
-            h.MinHeight = 44; DockPanel.SetDock(h, Dock.Right); card.Children.Add(h);
+            var edit = Dialogs.Btn("✏ Edit", "Btn", (_, _) => Edit(p));
+            edit.Margin = new Thickness(12, 0, 0, 0);
+            edit.MinHeight = 44; DockPanel.SetDock(edit, Dock.Right); card.Children.Add(edit);
 
             // Switched-off products are greyed out.
             var right = new StackPanel { MinWidth = 120 };

@@ -80,7 +80,7 @@ public sealed class SettingsView : UserControl
     private void Printer()
     {
         var s = AppSettings.Current;
-        var s1 = Section("Receipt printer",
+        var printerSection = Section("Receipt printer",
             "Bills and receipts print straight to this printer - no print dialog. For the Xprinter 80mm, choose it below (or install it first).");
 
         var printers = RawPrinter.Installed();
@@ -89,7 +89,7 @@ public sealed class SettingsView : UserControl
             listRow.Children.Add(Ui.Text("No printers installed on this PC yet.", 16, color: "Coral"));
         foreach (var name in printers)
             listRow.Children.Add(Ui.Chip(name, s.PrinterName == name, (_, _) => { s.PrinterName = name; s.Save(); Build(); }));
-        s1.Children.Add(listRow);
+        printerSection.Children.Add(listRow);
 
         var actions = new WrapPanel { Margin = new Thickness(0, 10, 0, 0) };
         actions.Children.Add(Dialogs.Btn("Test print", "BtnDark", (_, _) =>
@@ -114,21 +114,21 @@ public sealed class SettingsView : UserControl
             if (err != null) Dialogs.Alert(_w, "Drawer", err);
         }));
         actions.Children.Add(Dialogs.Btn("Refresh list", "Btn", (_, _) => Build()));
-        s1.Children.Add(actions);
+        printerSection.Children.Add(actions);
 
-        var s2 = Section("Paper");
+        var paperSection = Section("Paper");
         var paper = new WrapPanel();
         // 48 and 32 are characters per line. The same value is passed to the test print, so the
         // test uses the chosen width.
         paper.Children.Add(Ui.Chip("80 mm (48 characters)", s.PaperChars == 48, (_, _) => { s.PaperChars = 48; s.Save(); Build(); }));
         paper.Children.Add(Ui.Chip("58 mm (32 characters)", s.PaperChars == 32, (_, _) => { s.PaperChars = 32; s.Save(); Build(); }));
-        s2.Children.Add(paper);
-        s2.Children.Add(Check("Show the bill / receipt on screen before printing", s.PreviewBeforePrint, v => { s.PreviewBeforePrint = v; s.Save(); }));
-        s2.Children.Add(Check("Print the receipt when a tab is closed", s.AutoPrintOnClose, v => { s.AutoPrintOnClose = v; s.Save(); }));
-        s2.Children.Add(Check("Open the cash drawer on cash sales (drawer plugged into the printer)", s.OpenDrawerOnCash, v => { s.OpenDrawerOnCash = v; s.Save(); }));
+        paperSection.Children.Add(paper);
+        paperSection.Children.Add(Check("Show the bill / receipt on screen before printing", s.PreviewBeforePrint, v => { s.PreviewBeforePrint = v; s.Save(); }));
+        paperSection.Children.Add(Check("Print the receipt when a tab is closed", s.AutoPrintOnClose, v => { s.AutoPrintOnClose = v; s.Save(); }));
+        paperSection.Children.Add(Check("Open the cash drawer on cash sales (drawer plugged into the printer)", s.OpenDrawerOnCash, v => { s.OpenDrawerOnCash = v; s.Save(); }));
         // Any value above 1 shows as ticked. Toggling only ever writes 1 or 2, so a stored 3
         // becomes 2 after the box is unticked and ticked again.
-        s2.Children.Add(Check("Print two copies of each bill", s.BillCopies > 1, v => { s.BillCopies = v ? 2 : 1; s.Save(); }));
+        paperSection.Children.Add(Check("Print two copies of each bill", s.BillCopies > 1, v => { s.BillCopies = v ? 2 : 1; s.Save(); }));
     }
 
     private void Screens()
@@ -205,9 +205,9 @@ public sealed class SettingsView : UserControl
         {
             // Only shown when there are refused rows. The list comes from Repo.FailedRows, read
             // fresh on each build.
-            var fs = Section("Refused by the server", "Usually a product or staff member removed on the web. These are kept here and retried on every sync.");
+            var refusedSection = Section("Refused by the server", "Usually a product or staff member removed on the web. These are kept here and retried on every sync.");
             foreach (var (table, id, err) in Repo.FailedRows())
-                fs.Children.Add(Ui.Text($"{table} #{id}: {err}", 14, color: "Coral"));
+                refusedSection.Children.Add(Ui.Text($"{table} #{id}: {err}", 14, color: "Coral"));
         }
 
         var logSection = Section("Recent activity on this PC", null);

@@ -49,10 +49,10 @@ public sealed class StockView : UserControl
         DockPanel.SetDock(header, Dock.Top);
         root.Children.Add(header);
 
-        var scroll = new StackPanel();
-        scroll.Children.Add(_body);
-        scroll.Children.Add(_list);
-        root.Children.Add(Ui.Scroll(scroll));
+        var content = new StackPanel();
+        content.Children.Add(_body);
+        content.Children.Add(_list);
+        root.Children.Add(Ui.Scroll(content));
 
         Content = root;
         Load();
@@ -93,13 +93,13 @@ public sealed class StockView : UserControl
 
         // Zero or below counts as out of stock, and anything above zero up to 5 as running low.
         // The same thresholds colour the Left column in Fill, so the two should change together.
-        int out0 = _rows.Count(r => r.Remaining <= 0);
+        int outOfStock = _rows.Count(r => r.Remaining <= 0);
         int low = _rows.Count(r => r.Remaining > 0 && r.Remaining <= 5);
         int counted = _rows.Count(r => r.Counted != null);
         _body.Children.Add(Ui.Tiles(220,
             Ui.Stat("Products tracked", _rows.Count.ToString(CultureInfo.InvariantCulture)),
-            Ui.Stat("Out of stock", out0.ToString(CultureInfo.InvariantCulture),
-                valueBrush: out0 > 0 ? "Coral" : "Teal900"),
+            Ui.Stat("Out of stock", outOfStock.ToString(CultureInfo.InvariantCulture),
+                valueBrush: outOfStock > 0 ? "Coral" : "Teal900"),
             Ui.Stat("Running low", low.ToString(CultureInfo.InvariantCulture),
                 sub: "5 or fewer left", valueBrush: low > 0 ? "Coral" : "Teal900"),
             Ui.Stat("Counted today", $"{counted} / {_rows.Count}")));

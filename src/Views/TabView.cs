@@ -308,22 +308,22 @@ public sealed class TabView : UserControl, IRefreshable
 
     private UIElement Line(TabItem it)
     {
-        var grid = new DockPanel { Margin = new Thickness(0, 0, 0, 8) };
+        var row = new DockPanel { Margin = new Thickness(0, 0, 0, 8) };
         var rm = Dialogs.Btn("✕", "BtnDanger", (_, _) => Remove(it));
         rm.MinHeight = 40; rm.Padding = new Thickness(12, 4, 12, 4);
         rm.Margin = new Thickness(10, 0, 0, 0);
         DockPanel.SetDock(rm, Dock.Right);
-        grid.Children.Add(rm);
+        row.Children.Add(rm);
         var total = Ui.Text(Money.Format(it.LineTotal), 18, FontWeights.SemiBold);
         total.VerticalAlignment = VerticalAlignment.Center;
         DockPanel.SetDock(total, Dock.Right);
-        grid.Children.Add(total);
+        row.Children.Add(total);
 
         var stack = new StackPanel();
         stack.Children.Add(Ui.Text(Money.Qty(it.Qty) + " × " + it.Name + (it.IsBucket ? $" (bucket of {it.BucketSize})" : "") + (it.IsExchange ? " (exchange)" : ""), 17, FontWeights.SemiBold));
         stack.Children.Add(Ui.Text("@ " + Money.Format(it.UnitPrice) + (it.Synced ? "" : " · not sent yet"), 13, null, "Muted"));
-        grid.Children.Add(stack);
-        return grid;
+        row.Children.Add(stack);
+        return row;
     }
 
     private static UIElement Sum(string label, string value, double size, bool bold = false)
