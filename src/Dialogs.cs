@@ -129,7 +129,7 @@ public static class Dialogs
                 // LayoutTransform, not RenderTransform, so the scaled line takes its grown size in
                 // layout and pushes the lines below it down instead of overlapping them.
                 if (line.ScaleX > 1 || line.ScaleY > 1)  // double-wide/high tickets grow in place, centre to centre
-                    tb.LayoutTransform = new System.Windows.Media.ScaleTransform(line.ScaleX, line.ScaleY);
+                    tb.LayoutTransform = new ScaleTransform(line.ScaleX, line.ScaleY);
                 document.Children.Add(tb);
             }
         }

@@ -103,7 +103,7 @@ public sealed class DashboardView : UserControl
         // rather than crashing the view.
         try
         {
-            Build((JsonElement)data);
+            Build(data.Value);
         }
         catch (Exception e)
         {

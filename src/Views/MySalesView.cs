@@ -163,7 +163,7 @@ public sealed class MySalesView : UserControl
                 (J.Lng(discounts, "count") ?? 0) > 0
                     ? $"discounts {Money.Format(J.Dbl(discounts, "amount") ?? 0)} on {J.Lng(discounts, "count")} tab(s)" : null,
                 (J.Dbl(d, "credit_given") ?? 0) > 0 ? "Coral" : "Teal900"),
-            Ui.Stat("Open tabs", ((J.Lng(d, "open_tabs") ?? 0)).ToString(System.Globalization.CultureInfo.InvariantCulture),
+            Ui.Stat("Open tabs", (J.Lng(d, "open_tabs") ?? 0).ToString(System.Globalization.CultureInfo.InvariantCulture),
                 "worth " + M(J.Dbl(d, "open_tabs_total") ?? 0), "Teal900")));
 
         // Two equal star columns with a 14-px gutter. colB is set to column 2, so column 1 stays
@@ -184,7 +184,7 @@ public sealed class MySalesView : UserControl
         var ways = new StackPanel();
         foreach (var b in Arr(d, "by_mode"))
         {
-            ways.Children.Add(Ui.Row(J.Str(b, "label") ?? (J.Str(b, "mode") ?? ""),
+            ways.Children.Add(Ui.Row(J.Str(b, "label") ?? J.Str(b, "mode") ?? "",
                 Money.Format(J.Dbl(b, "total") ?? 0),
                 $"{J.Lng(b, "count") ?? 0} payment(s)"));
         }

@@ -36,7 +36,7 @@ public sealed class PayView : UserControl
 
     private readonly TextBlock _amount = Ui.Text("", 44, FontWeights.Bold, "Teal900");
     private readonly TextBlock _amountLabel = Ui.Text("", 15, FontWeights.SemiBold, "Muted");
-    private readonly TextBlock _remaining = Ui.Text("", 18, FontWeights.SemiBold, null!);
+    private readonly TextBlock _remaining = Ui.Text("", 18, FontWeights.SemiBold, null);
     private readonly StackPanel _splitList = new();
     private readonly WrapPanel _modes = new(), _quick = new();
     private readonly TextBox _reference = new() { Style = Dialogs.Style("Input") };
@@ -310,7 +310,7 @@ public sealed class PayView : UserControl
             remove.Padding = new Thickness(10, 2, 10, 2);
             DockPanel.SetDock(remove, Dock.Right);
             row.Children.Add(remove);
-            row.Children.Add(Ui.Text(PaymentModes.Label(line.Mode) + (string.IsNullOrEmpty(line.Reference) ? "" : " (" + line.Reference + ")") + "  ·  " + Money.Format(line.Amount), 17, FontWeights.SemiBold, null!));
+            row.Children.Add(Ui.Text(PaymentModes.Label(line.Mode) + (string.IsNullOrEmpty(line.Reference) ? "" : " (" + line.Reference + ")") + "  ·  " + Money.Format(line.Amount), 17, FontWeights.SemiBold, null));
             _splitList.Children.Add(row);
         }
 
@@ -441,7 +441,7 @@ public sealed class PayView : UserControl
         if (AppSettings.Current.AutoPrintOnClose) printError = PrintService.Receipt(_tabId, openCashDrawer: openedDrawer);
         else if (openedDrawer) printError = PrintService.OpenDrawer();
 
-        var result = change > 0.01 ? "Give change: " + _tenant.Currency + " " + (Money.Format(change))
+        var result = change > 0.01 ? "Give change: " + _tenant.Currency + " " + Money.Format(change)
                    : unrecorded > 0.01 ? Money.Format(unrecorded) + " left on credit." : "Paid in full.";
         if (printError != null) result += "\n\nReceipt not printed: " + printError;
 

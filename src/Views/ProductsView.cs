@@ -62,10 +62,7 @@ public sealed class ProductsView : UserControl, IRefreshable
         // chips themselves.
         _depts.Children.Add(Ui.Chip("All", _dept == null, (_, _) => { _dept = null; Refresh(); }));
         foreach (var type in all.Select(p => p.Type).Distinct().OrderBy(ProductTypes.Label))
-        {
-            var t = type;
-            _depts.Children.Add(Ui.Chip(ProductTypes.Label(type), _dept == type, (_, _) => { _dept = t; Refresh(); }));
-        }
+            _depts.Children.Add(Ui.Chip(ProductTypes.Label(type), _dept == type, (_, _) => { _dept = type; Refresh(); }));
         _depts.Children.Add(Ui.Chip("Show switched off", _showOff, (_, _) => { _showOff = !_showOff; Refresh(); }));
 
         // The name matches on any part of it, ignoring case. The barcode must match exactly, so a

@@ -82,14 +82,13 @@ public sealed class StockView : UserControl
         // A reply without a "rows" array gives an empty list rather than an error. Missing amounts
         // become 0, but a missing count or variance stays null, so "not counted yet" can be told
         // apart from a count of zero.
-        var rows = J.Get(res.Value, "rows") is { } rs && rs.ValueKind == JsonValueKind.Array
+        _rows = J.Get(res.Value, "rows") is { } rs && rs.ValueKind == JsonValueKind.Array
             ? rs.EnumerateArray().Select(r => new StockRow(
                 J.Lng(r, "product_id") ?? 0, J.Str(r, "product_name") ?? "",
                 J.Str(r, "base_unit"), J.Dbl(r, "opening") ?? 0, J.Dbl(r, "added") ?? 0,
                 J.Dbl(r, "sold") ?? 0, J.Dbl(r, "remaining") ?? 0, J.Dbl(r, "counted"), J.Dbl(r, "variance"),
                 J.Dbl(r, "portions_per_unit") ?? 0, J.Str(r, "portion_name"))).ToList()
             : new List<StockRow>();
-        _rows = rows;
 
         // Zero or below counts as out of stock, and anything above zero up to 5 as running low.
         // The same thresholds colour the Left column in Fill, so the two should change together.
@@ -194,13 +193,12 @@ public sealed class StockView : UserControl
             // A difference is shown only when both the count and the variance exist. Amounts
             // within 0.001 of zero are greyed rather than marked as a gain or a loss.
             Cell(g, 6, Num(v == null || r.Counted == null ? "-" : (dv > 0 ? "+" : "") + Money.Qty(dv),
-                v == null || r.Counted == null || !(Math.Abs(dv) > 0.001) ? "Muted" : dv < 0 ? "Coral" : "Ok"));
+                v == null || r.Counted == null || Math.Abs(dv) <= 0.001 ? "Muted" : dv < 0 ? "Coral" : "Ok"));
 
             var actions = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right };
             // Each button's handler is given this product's row to act on.
-            var r0 = r;
-            var receive = Dialogs.Btn("+ Received", "Btn", (_, _) => Receive(r0));
-            var count = Dialogs.Btn("Count", "Btn", (_, _) => Count(r0));
+            var receive = Dialogs.Btn("+ Received", "Btn", (_, _) => Receive(r));
+            var count = Dialogs.Btn("Count", "Btn", (_, _) => Count(r));
             foreach (var b in new[] { receive, count })
             {
                 b.Margin = new Thickness(6, 0, 0, 0);
@@ -237,7 +235,7 @@ public sealed class StockView : UserControl
 
     private async void Count(StockRow r)
     {
-        var raw = Dialogs.Number(_w, "Count · " + r.Name, r.Counted, $"How many " + (r.Unit ?? "units") + $" are there now? Should be {Money.Qty(r.Remaining)}.");
+        var raw = Dialogs.Number(_w, "Count · " + r.Name, r.Counted, "How many " + (r.Unit ?? "units") + $" are there now? Should be {Money.Qty(r.Remaining)}.");
         // Zero is a valid count (an empty shelf); only cancel or a negative amount stops the save.
         if (raw is not { } qty || qty < 0) return;
         string? reason = null;

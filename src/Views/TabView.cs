@@ -120,10 +120,7 @@ public sealed class TabView : UserControl, IRefreshable
             // under the new department.
             _deptChips.Children.Add(Ui.Chip("All", _dept == null, (_, _) => { _dept = null; _cat = null; BuildDepartments(); }));
             foreach (var d in depts)
-            {
-                var c = d;
-                _deptChips.Children.Add(Ui.Chip(c, _dept == c, (_, _) => { _dept = c; _cat = null; BuildDepartments(); }));
-            }
+                _deptChips.Children.Add(Ui.Chip(d, _dept == d, (_, _) => { _dept = d; _cat = null; BuildDepartments(); }));
         }
 
         _catChips.Children.Clear();
@@ -136,10 +133,7 @@ public sealed class TabView : UserControl, IRefreshable
         {
             _catChips.Children.Add(Ui.Chip("All", _cat == null, (_, _) => { _cat = null; BuildDepartments(); }));
             foreach (var c in cats)
-            {
-                var cc = c;
-                _catChips.Children.Add(Ui.Chip(cc, _cat == cc, (_, _) => { _cat = cc; BuildDepartments(); }));
-            }
+                _catChips.Children.Add(Ui.Chip(c, _cat == c, (_, _) => { _cat = c; BuildDepartments(); }));
         }
 
         BuildTiles();

@@ -86,7 +86,7 @@ public static class Ui
             // Paths are tried in order and the first that starts wins; a failed start is logged
             // and the next path is tried.
             if (!File.Exists(path)) continue;
-            try { Process.Start(new System.Diagnostics.ProcessStartInfo(path) { UseShellExecute = true }); }
+            try { Process.Start(new ProcessStartInfo(path) { UseShellExecute = true }); }
             catch (Exception ex) { Obremex.Core.Log.Write("touch keyboard: " + ex.Message); continue; }
             break;
         }
